@@ -6,7 +6,7 @@ mkdir -p $T/tmp $T/web/new/sub $T/app && cd $T
 echo new > web/new/data.txt && echo extra > web/new/sub/more.txt
 (cd web/new && python3 -m zipfile -c ../update.zip data.txt sub)
 python3 -m http.server 0 --bind 127.0.0.1 -d web >server.log 2>&1 & SERVER=$!
-trap 'kill $SERVER' EXIT
+trap 'kill $SERVER; rm -rf $T' EXIT
 until PORT=$(grep -o 'port [0-9]*' server.log | cut -d' ' -f2) && [ "$PORT" ]; do sleep 0.2; done
 printf '#!/bin/sh\ntouch "%s/restarted"\n' $T/app > app/app.sh && chmod +x app/app.sh && echo old > app/data.txt
 pass=0 fail=0
