@@ -40,15 +40,15 @@ class Program
 
             Console.WriteLine("✅ Tải xong, tiến hành cập nhật...");
 
+            // Chờ app chính tắt
+            System.Threading.Thread.Sleep(1500);
+
             // Giải nén ghi đè
             ZipFile.ExtractToDirectory(tempZip, appFolder, true);
 
             // Tạo file flag để app tự chạy lại sau khi update
             File.WriteAllText(Path.Combine(appFolder, "run_admin_after_update.flag"), "1");
             
-            // Chờ app chính tắt
-            System.Threading.Thread.Sleep(1500);
-
             // Tự chạy lại app chính
             Process.Start(new ProcessStartInfo
             {
@@ -63,6 +63,7 @@ class Program
         catch (Exception ex)
         {
             Console.WriteLine("❌ Lỗi cập nhật: " + ex.Message);
+            try { File.Delete(tempZip); } catch { }
             // Ghi log file lỗi
             File.WriteAllText(Path.Combine(appFolder, "update_error.log"), ex.ToString());
         }

@@ -12,9 +12,10 @@ printf '#!/bin/sh\ntouch "%s/restarted"\n' $T/app > app/app.sh && chmod +x app/a
 pass=0 fail=0
 check() { if [ "$2" = 0 ]; then pass=$((pass+1)); else fail=$((fail+1)); echo "FAIL: $1"; fi; }
 
-out=$(mono Updater.exe http://127.0.0.1:$PORT/update.zip $T/app/app.sh 2.0.1); sleep 1
+mono Updater.exe http://127.0.0.1:$PORT/update.zip $T/app/app.sh 2.0.1 >out.txt & sleep 1
+[ "$(cat app/data.txt)" = old ]; check "wait before extracting" $?; wait $!; sleep 1
 [ "$(cat app/data.txt)" = new ] && [ -f app/sub/more.txt ] && [ "$(cat app/run_admin_after_update.flag)" = 1 ] \
-  && [ -f app/restarted ] && echo "$out" | grep -q '2\.0\.1$' && [ -z "$(ls tmp)" ]; check update $?
+  && [ -f app/restarted ] && grep -q '2\.0\.1$' out.txt && [ -z "$(ls tmp)" ]; check update $?
 
 mono Updater.exe a b | grep -q 'Cú pháp: Updater.exe <downloadUrl> <oldAppPath> <newVersion>'; check usage $?
 
