@@ -58,14 +58,16 @@ class Program
             });
 
             Console.WriteLine("✅ Cập nhật thành công lên phiên bản " + newVersion);
-            try { File.Delete(tempZip); } catch { }
         }
         catch (Exception ex)
         {
             Console.WriteLine("❌ Lỗi cập nhật: " + ex.Message);
-            try { File.Delete(tempZip); } catch { }
             // Ghi log file lỗi
             File.WriteAllText(Path.Combine(appFolder, "update_error.log"), ex.ToString());
+        }
+        finally
+        {
+            try { File.Delete(tempZip); } catch { }
         }
     }
 
